@@ -685,7 +685,7 @@ internal sealed class Launcher : Form {
         // new Bitmap before the stream closes. Without the resource, the form icon is used.
         using (var logo = typeof(Launcher).Assembly.GetManifestResourceStream("payload.velvalin-icon-192.png")) if (logo == null) brand.Image = Icon.ToBitmap();
             else using (var source = Image.FromStream(logo)) brand.Image = new Bitmap(source);
-        brand.Disposed += delegate { brand.Image.Dispose(); };
+        var brandImage = brand.Image; brand.Disposed += delegate { brandImage.Dispose(); };
         Put(rail, brand, 18, 26, 36, 36, AnchorStyles.Top | AnchorStyles.Left);
         var brandName = LabelAt(rail, "VelvaLin Connect", 58, 25, 121, 37, 10.5f, true); brandName.Font = new Font("Segoe UI", 10.5f, FontStyle.Bold);
         var icons = new HostSymbol[] { HostSymbol.Devices, HostSymbol.Network, HostSymbol.Folder, HostSymbol.Log, HostSymbol.Tune };
@@ -815,9 +815,15 @@ internal sealed class Launcher : Form {
                 Font old; scaled.TryGetValue(child, out old); var replacement = new Font(original.FontFamily, size, original.Style, GraphicsUnit.Point, original.GdiCharSet); child.Font = replacement; scaled[child] = replacement; if (old != null) old.Dispose();
             }
         };
+        // Mono's WinForms has no DpiChanged; the subscription sits in its own method so that Mono
+        // never loads it.
+        if (typeof(Form).GetEvent("DpiChanged") != null) FollowDpiChanges();
+        Disposed += delegate { foreach (var font in scaled.Values) font.Dispose(); };
+    }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FollowDpiChanges() {
         // Deferred so it runs after Windows Forms has rescaled the form font for the new DPI.
         DpiChanged += delegate { BeginInvoke(refreshFonts); };
-        Disposed += delegate { foreach (var font in scaled.Values) font.Dispose(); };
     }
     private TableLayoutPanel AddPage(int index) {
         var scroller = new Panel { Dock = DockStyle.Fill, AutoScroll = true, TabStop = false };
