@@ -6,7 +6,7 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class HostCommand : Button {
     private bool primary;
-    public HostCommand() { FlatStyle = FlatStyle.Flat; Cursor = Cursors.Hand; Primary = false; }
+    public HostCommand() { FlatStyle = FlatStyle.Flat; Cursor = Cursors.Hand; AutoEllipsis = true; Primary = false; }
     internal bool Primary {
         get { return primary; }
         set {

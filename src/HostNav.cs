@@ -16,7 +16,7 @@ internal sealed class HostNav : Button {
         e.Graphics.Clear(back);
         if (Selected) using (var bar = new SolidBrush(HostStyle.Blue)) e.Graphics.FillRectangle(bar, 0, 6, 3, Height - 12);
         HostGlyph.Draw(e.Graphics, symbol, new Rectangle(8, 0, 28, Height), fore, 12f);
-        using (var font = new Font(Font, Selected ? FontStyle.Bold : FontStyle.Regular)) TextRenderer.DrawText(e.Graphics, Text, font, new Rectangle(42, 0, Width - 46, Height), fore, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+        using (var font = new Font(Font, Selected ? FontStyle.Bold : FontStyle.Regular)) TextRenderer.DrawText(e.Graphics, Text, font, new Rectangle(42, 0, Width - 46, Height), fore, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
         if (Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(e.Graphics, new Rectangle(2, 2, Width - 4, Height - 4));
     }
 }

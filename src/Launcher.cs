@@ -304,7 +304,7 @@ internal sealed class Launcher : Form {
         // shell.
         string edge = Enumerable.Select(roots, (root) => Path.Combine(root, "Microsoft", "Edge", "Application", "msedge.exe")).FirstOrDefault(File.Exists);
         // The window is minimised only after the launch succeeded.
-        try { if (edge != null) Process.Start(new ProcessStartInfo(edge, "--app=" + Quote(url)) { UseShellExecute = false }); else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); WindowState = FormWindowState.Minimized; if (openingCover != null) openingCover.CloseCover(); }
+        try { if (edge != null) Process.Start(new ProcessStartInfo(edge, "--app=" + Quote(url)) { UseShellExecute = false }); else Process.Start(ShellOpen(url)); WindowState = FormWindowState.Minimized; if (openingCover != null) openingCover.CloseCover(); }
         catch (Exception error) { lastFailure = HostLanguage.T("無法開啟裝置視窗。", "Unable to open the device window."); Append(lastFailure + " " + error.Message); UpdateButtons(); }
     }
     private static void Configure(Button button, string caption, EventHandler handler) { button.Text = caption; button.AutoSize = true; button.Padding = new Padding(7, 3, 7, 3); button.Click += handler; }
@@ -654,8 +654,13 @@ internal sealed class Launcher : Form {
         host = null; hostReady = false; current.Dispose(); pairing.Clear(); Append(HostLanguage.T("主機已停止。", "Host stopped.")); UpdateButtons();
     }
     private void OpenViewer() { if (hostReady) OpenDesktop(lan != null ? lan.ViewerUrl : (hostUsesGoogle ? GoogleOrigin + "/app" : "http://127.0.0.1:8443/")); }
-    private void OpenPath(string path) { try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch (Exception error) { Append(HostLanguage.T("無法開啟。 ", "Unable to open. ") + error.Message); } }
+    private void OpenPath(string path) { try { Process.Start(ShellOpen(path)); } catch (Exception error) { Append(HostLanguage.T("無法開啟。 ", "Unable to open. ") + error.Message); } }
     private static string Quote(string value) { return "\"" + value + "\""; }
+    /// <summary>
+    /// Mono 6.6 and later no longer hand a shell open to xdg-open, so away from Windows it is called
+    /// directly.
+    /// </summary>
+    private static ProcessStartInfo ShellOpen(string target) { return Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", Quote(target)) { UseShellExecute = false } : new ProcessStartInfo(target) { UseShellExecute = true }; }
     protected override void OnFormClosing(FormClosingEventArgs e) {
         // Closing is refused while the installer is running, because it writes into the settings
         // folder.
