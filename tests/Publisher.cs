@@ -9,7 +9,7 @@ using Xunit;
 /// </summary>
 internal static class Publisher {
     static readonly string root = Path.Combine(Path.GetTempPath(), "velvalin-publisher-" + Guid.NewGuid().ToString("N"));
-    static string Repository { get { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Publisher).Assembly.Location), "..", "..", "..", "..")); } }
+    internal static string Repository { get { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Publisher).Assembly.Location), "..", "..", "..", "..")); } }
 
     /// <summary>
     /// fill puts the publisher's files into the folder it is given; the result is the built exe.

@@ -32,12 +32,14 @@ internal static class Ui {
 
     /// <summary>
     /// Runs test on the UI thread against a shown launcher, then closes it. The settings folder
-    /// starts empty unless keepSettings.
+    /// starts empty unless keepSettings; settings may then write files into it.
     /// </summary>
     static Exception stepFailure;
-    internal static void Run(Action<Launcher> test, bool keepSettings = false) {
+    internal static void Run(Action<Launcher> test, bool keepSettings = false, Action<string> settings = null) {
         // The managed Python environment stays: making it takes seconds.
         if (!keepSettings && Directory.Exists(Settings)) foreach (var entry in Directory.GetFileSystemEntries(Settings).Where(entry => Path.GetFileName(entry) != "runtime-v1")) { if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry); }
+        Directory.CreateDirectory(Settings);
+        if (settings != null) settings(Settings);
         File.Delete(System.Environment.GetEnvironmentVariable("XDG_OPEN_LOG"));
         Exception failure = null; var done = new ManualResetEventSlim();
         work.Add(() => {

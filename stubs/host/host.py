@@ -1,12 +1,14 @@
 """Stand-in for the remote-desktop host program, which is not rebuilt here.
 
 It takes the launcher's arguments and serves a plain HTTP page on 127.0.0.1: the session, the
-shared file (--download) and, with --allow-upload, uploads into the user's Downloads folder.
-It prints the lines the launcher reads and runs until it is killed.
+shared file (--download) and, with --allow-upload, uploads into the user's Downloads folder; in
+Google mode (--google-config) /google/login sends the browser to the client's sign-in page, which
+is Google's and is not rebuilt. It prints the lines the launcher reads and runs until it is killed.
 """
 import argparse
 import html
 import http.server
+import json
 import os
 import secrets
 import sys
@@ -26,6 +28,16 @@ def arguments(argv=None, extra=None):
     if extra:
         extra(parser)
     return parser.parse_args(argv)
+
+
+def google_client(path):
+    """The installed (desktop) or web section of a Google OAuth client JSON."""
+    with open(path, encoding="utf-8") as file:
+        client = json.load(file)
+    section = client.get("installed") or client.get("web") if isinstance(client, dict) else None
+    if not isinstance(section, dict) or not section.get("client_id") or not section.get("auth_uri"):
+        raise SystemExit("Not a Google OAuth client JSON: " + path)
+    return section
 
 
 def session_code():
@@ -56,6 +68,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         options = self.options
         parts = ["<!doctype html><meta charset=utf-8><title>Remote desktop host</title>",
                  "<h1>Remote desktop host</h1><p>Session running. Enter the pairing code shown in the launcher.</p>"]
+        if options.owner_store:
+            from windows_hub_link import owner
+            parts.append("<p>Device ID: %s</p>" % html.escape(owner(options.owner_store)[0]))
         if options.download:
             name = html.escape(os.path.basename(options.download))
             parts.append('<p>Shared file: <a href="/download">%s</a></p>' % name)
@@ -70,6 +85,11 @@ class Handler(http.server.BaseHTTPRequestHandler):
         path = urllib.parse.urlsplit(self.path).path
         if path in ("/", "/app"):
             self.send(200, self.page())
+        elif path == "/google/login" and self.options.google_config:
+            client = google_client(self.options.google_config)
+            query = urllib.parse.urlencode({"client_id": client["client_id"], "redirect_uri": self.options.google_callback or "",
+                                            "response_type": "code", "scope": "openid email"})
+            self.send(302, b"", headers=[("Location", client["auth_uri"] + "?" + query)])
         elif path == "/download":
             if not self.options.download or not os.path.isfile(self.options.download):
                 self.send(404, b"No shared file", "text/plain")
@@ -120,11 +140,21 @@ def describe(options):
     return shared + "; uploads " + ("allowed" if options.allow_upload else "not allowed")
 
 
+def relay_line():
+    """What the launcher handed on in VELVALIN_DESKTOP_RELAY, without its username or password."""
+    relay = json.loads(os.environ["VELVALIN_DESKTOP_RELAY"])
+    return "Relay: %d TURN URL(s) for %s" % (len(relay.get("Urls") or []), relay.get("Email"))
+
+
 def main():
     options = arguments()
+    if options.google_config:
+        google_client(options.google_config)
     server = serve(options, "127.0.0.1", options.port)
     say("Session code: " + session_code())
     say(describe(options))
+    if "VELVALIN_DESKTOP_RELAY" in os.environ:
+        say(relay_line())
     server.serve_forever()
 
 
