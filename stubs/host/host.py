@@ -71,6 +71,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if options.owner_store:
             from windows_hub_link import owner
             parts.append("<p>Device ID: %s</p>" % html.escape(owner(options.owner_store)[0]))
+        if options.wake_config:
+            rows = "".join("<li>%s %s</li>" % (html.escape(device["name"]), html.escape(device["mac"])) for device in wake_devices(options.wake_config))
+            parts.append("<h2>Wake-on-LAN devices</h2><ul>%s</ul>" % rows)
         if options.download:
             name = html.escape(os.path.basename(options.download))
             parts.append('<p>Shared file: <a href="/download">%s</a></p>' % name)
@@ -140,6 +143,11 @@ def describe(options):
     return shared + "; uploads " + ("allowed" if options.allow_upload else "not allowed")
 
 
+def wake_devices(path):
+    with open(path, encoding="utf-8") as file:
+        return json.load(file)["devices"]
+
+
 def relay_line():
     """What the launcher handed on in VELVALIN_DESKTOP_RELAY, without its username or password."""
     relay = json.loads(os.environ["VELVALIN_DESKTOP_RELAY"])
@@ -153,6 +161,11 @@ def main():
     server = serve(options, "127.0.0.1", options.port)
     say("Session code: " + session_code())
     say(describe(options))
+    if options.wake_config:
+        say("Wake-on-LAN devices: %d" % len(wake_devices(options.wake_config)))
+    if options.quick_apps_config and os.path.exists(options.quick_apps_config):
+        with open(options.quick_apps_config, encoding="utf-8") as file:
+            say("Quick launch apps: %d" % len(json.load(file)))
     if "VELVALIN_DESKTOP_RELAY" in os.environ:
         say(relay_line())
     server.serve_forever()
