@@ -49,6 +49,13 @@ internal sealed class ReleaseSource {
         }
     }
 
+    /// <summary>
+    /// A stage folder of the update cache, which the launcher made itself. Its path is taken as it
+    /// is: under Mono it is neither a drive nor a UNC path, which the rules above refuse.
+    /// </summary>
+    internal static ReleaseSource Staged(string folder) { return new ReleaseSource(folder, Path.Combine(folder, "release.json")); }
+    private ReleaseSource(string folder, string address) { this.folder = folder; Address = address; }
+
     internal byte[] Read(string name, long limit) {
         using (MemoryStream buffer = new MemoryStream()) {
             CopyTo(name, limit, buffer);

@@ -131,7 +131,7 @@ internal static class WindowsUpdates {
     /// The folder name must equal the digest of its release.json. The signature and asset hash are
     /// checked again on every use.
     /// </summary>
-    private static UpdateCatalog VerifyStage(string folder,bool installed) { ReleaseSource feed=new ReleaseSource(folder); byte[] raw=feed.Read("release.json",65536); if(Digest(raw)!=Path.GetFileName(folder)) throw new InvalidDataException(HostLanguage.T("更新索引與發行清單不符。","The update index and release manifest differ.")); UpdateCatalog catalog=UpdateCatalog.Read(raw,Encoding.ASCII.GetString(feed.Read("release.json.sig",8192)).Trim(),PublicKey()); UpdateAsset asset=installed?catalog.Installer:catalog.Portable; UpdateCatalog.VerifyFile(Path.Combine(folder,asset.File),asset); return catalog; }
+    private static UpdateCatalog VerifyStage(string folder,bool installed) { ReleaseSource feed=ReleaseSource.Staged(folder); byte[] raw=feed.Read("release.json",65536); if(Digest(raw)!=Path.GetFileName(folder)) throw new InvalidDataException(HostLanguage.T("更新索引與發行清單不符。","The update index and release manifest differ.")); UpdateCatalog catalog=UpdateCatalog.Read(raw,Encoding.ASCII.GetString(feed.Read("release.json.sig",8192)).Trim(),PublicKey()); UpdateAsset asset=installed?catalog.Installer:catalog.Portable; UpdateCatalog.VerifyFile(Path.Combine(folder,asset.File),asset); return catalog; }
     private static bool IsDigest(string name) { return name.Length==64 && Regex.IsMatch(name,"\\A[0-9a-f]{64}\\z"); }
     /// <summary>
     /// Only these exception types count as a damaged cache. All others propagate.
