@@ -706,7 +706,7 @@ internal sealed class Launcher : Form {
         mobile.Dock = DockStyle.Bottom; mobile.Height = 46; rail.Controls.Add(mobile); mobile.BringToFront();
         var main = new Panel { Dock = DockStyle.Fill, Padding = new Padding(26, 22, 26, 18) }; Controls.Add(main); Controls.Add(rail);
         var header = new Panel { Dock = DockStyle.Top, Height = 84, Width = 620 };
-        pageTitle.Font = new Font(Font.FontFamily, 21f, FontStyle.Bold); pageTitle.ForeColor = HostStyle.Ink; pageTitle.TextAlign = ContentAlignment.MiddleLeft;
+        pageTitle.Font = new Font(Font.FontFamily, 21f, FontStyle.Bold); pageTitle.ForeColor = HostStyle.Ink; pageTitle.UseMnemonic = false; pageTitle.TextAlign = ContentAlignment.MiddleLeft;
         Put(header, pageTitle, 0, 0, 620, 44, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
         pageDescription.ForeColor = HostStyle.Muted; pageDescription.Font = new Font(Font.FontFamily, 9.5f); pageDescription.TextAlign = ContentAlignment.MiddleLeft;
         Put(header, pageDescription, 1, 44, 618, 25, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
