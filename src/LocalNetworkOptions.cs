@@ -32,7 +32,7 @@ internal sealed class LocalNetworkOptions {
     /// </summary>
     private static string[] Addresses(bool loopback) {
         return NetworkInterface.GetAllNetworkInterfaces().Where(item => item.OperationalStatus != OperationalStatus.Down && (loopback || item.NetworkInterfaceType != NetworkInterfaceType.Loopback))
-            .SelectMany(item => item.GetIPProperties().UnicastAddresses).Where(item => item.Address.AddressFamily == AddressFamily.InterNetwork && (loopback || !System.Net.IPAddress.IsLoopback(item.Address)))
+            .SelectMany(item => item.GetIPProperties().UnicastAddresses).Where(item => item.Address.AddressFamily == AddressFamily.InterNetwork)
             .Select(item => item.Address.ToString()).Distinct().ToArray();
     }
 

@@ -30,11 +30,11 @@ internal static class Ui {
     internal static string Settings { get { return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "RemoteDeskPreview"); } }
     internal static string Setting(string name) { var path = Path.Combine(Settings, name); return File.Exists(path) ? File.ReadAllText(path).Trim() : null; }
 
+    static Exception stepFailure;
     /// <summary>
     /// Runs test on the UI thread against a shown launcher, then closes it. The settings folder
     /// starts empty unless keepSettings; settings may then write files into it.
     /// </summary>
-    static Exception stepFailure;
     internal static void Run(Action<Launcher> test, bool keepSettings = false, Action<string> settings = null) {
         // The managed Python environment stays: making it takes seconds.
         if (!keepSettings && Directory.Exists(Settings)) foreach (var entry in Directory.GetFileSystemEntries(Settings).Where(entry => Path.GetFileName(entry) != "runtime-v1")) { if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry); }
