@@ -25,8 +25,7 @@ public class LanTests {
     public void TheLanHostServesHttpsUntilItsCertificateChanges() {
         var folder = Path.Combine(Path.GetTempPath(), "velvalin-lan-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
         string certificate = Path.Combine(folder, "cert.pem"), key = Path.Combine(folder, "key.pem");
-        var made = Publisher.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 2 -keyout \"" + key + "\" -out \"" + certificate + "\"");
-        Assert.True(made.Item1 == 0, made.Item2);
+        Publisher.Certificate(certificate, key);
         Ui.Run(Ui.Prepare);
         Ui.Run(launcher => {
             var google = Ui.Field<CheckBox>(launcher, "google");

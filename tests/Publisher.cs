@@ -35,6 +35,14 @@ internal static class Publisher {
         }
     }
 
+    /// <summary>
+    /// A self-signed TLS certificate and key for 127.0.0.1, as PEM files.
+    /// </summary>
+    internal static void Certificate(string certificate, string key) {
+        var made = Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 2 -keyout \"" + key + "\" -out \"" + certificate + "\"");
+        Assert.True(made.Item1 == 0, made.Item2);
+    }
+
     internal static void Zip(string path, params string[] entries) {
         using (var archive = ZipFile.Open(path, ZipArchiveMode.Create)) foreach (var entry in entries) using (var writer = new StreamWriter(archive.CreateEntry(entry).Open())) writer.Write(entry);
     }

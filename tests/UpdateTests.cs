@@ -28,7 +28,7 @@ public sealed class Feed : IDisposable {
     public Feed() {
         Directory.CreateDirectory(Folder);
         string certificate = Folder + ".cert", key = Folder + ".key";
-        Assert.Equal(0, Publisher.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 2 -keyout \"" + key + "\" -out \"" + certificate + "\"").Item1);
+        Publisher.Certificate(certificate, key);
         var trusted = new X509Certificate2(certificate).GetCertHashString();
         ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) => errors == SslPolicyErrors.None || (presented != null && presented.GetCertHashString() == trusted);
         server = Process.Start(new ProcessStartInfo("python3", string.Join(" ", new[] { Path.Combine(data, "..", "feed.py"), Folder, certificate, key }.Select(item => "\"" + item + "\""))) { UseShellExecute = false, RedirectStandardOutput = true });
