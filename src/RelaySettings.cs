@@ -176,7 +176,7 @@ internal static class RelaySettings {
             // columns.
             grid.SetColumnSpan(grid.GetControlFromPosition(0, grid.RowCount - 1), 2);
             TextBox email = new TextBox { MaxLength = 254, Text = existing == null ? "" : existing.Email };
-            TextBox urls = new TextBox { Multiline = true, Height = 68, ScrollBars = ScrollBars.Vertical,
+            TextBox urls = new TextBox { Multiline = true, AcceptsReturn = true, Height = 68, ScrollBars = ScrollBars.Vertical,
                 Lines = existing == null ? new string[0] : existing.Urls };
             TextBox user = new TextBox { MaxLength = 512, Text = existing == null ? "" : existing.Username };
             TextBox password = new TextBox { MaxLength = 2048, UseSystemPasswordChar = true,

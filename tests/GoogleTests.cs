@@ -82,7 +82,7 @@ public class GoogleTests {
             var messages = new System.Collections.Generic.List<string>(); Form dialog = null;
             Action<Form> refusal = box => { messages.Add(Ui.MessageText(box)); box.Close(); };
             Func<string, TextBox> field = name => Ui.Find<TextBox>(dialog, item => item.AccessibleName == name);
-            Ui.Answer(form => { dialog = form; Ui.Click(dialog, "Save"); },
+            Ui.Answer(form => { dialog = form; Assert.True(field("TURN URLs (one per line)").AcceptsReturn); Ui.Click(dialog, "Save"); },
                 box => { refusal(box); field("Google sign-in email").Text = " Owner@Example.com "; field("TURN URLs (one per line)").Text = "turn:bad host"; Ui.Click(dialog, "Save"); },
                 box => { refusal(box); field("TURN URLs (one per line)").Text = "turn:relay.example.com:3478\r\n\r\nturn:relay.example.com:3478"; Ui.Click(dialog, "Save"); },
                 box => { refusal(box); field("Relay username").Text = "user"; field("Relay password").Text = "secret"; Ui.Click(dialog, "Save"); });
