@@ -250,7 +250,7 @@ internal sealed class Launcher : Form {
             if (read == buffer.Length) throw new InvalidDataException(HostLanguage.T("裝置服務回應太長。", "The device service response is too long."));
             var status = new JavaScriptSerializer().DeserializeObject(new String(buffer, 0, read)) as Dictionary<string, object>;
             object signedIn, devices;
-            if (status == null || !status.TryGetValue("signedIn", out signedIn) || !(signedIn is bool) || (bool)signedIn == true || !status.TryGetValue("devices", out devices) || !(devices is object[])) throw new InvalidDataException(HostLanguage.T("這個網址沒有提供 VelvaLin Connect 帳號服務。", "This URL does not provide the VelvaLin Connect account service."));
+            if (status == null || !status.TryGetValue("signedIn", out signedIn) || !(signedIn is bool) || !status.TryGetValue("devices", out devices) || !(devices is object[])) throw new InvalidDataException(HostLanguage.T("這個網址沒有提供 VelvaLin Connect 帳號服務。", "This URL does not provide the VelvaLin Connect account service."));
         }
     }
     private async void OpenServer(bool save) {

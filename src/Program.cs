@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -20,12 +18,6 @@ internal static class Program
     /// is none.
     /// </summary>
     internal static readonly string RuntimeResource = Assembly.GetExecutingAssembly().GetManifestResourceNames().SingleOrDefault(name => name.StartsWith("runtime.", StringComparison.Ordinal));
-
-    internal static void ConfigureHighDpi()
-    {
-        NameValueCollection settings = (NameValueCollection)ConfigurationManager.GetSection("System.Windows.Forms.ApplicationConfigurationSection");
-        if (settings != null) settings["DpiAwareness"] = "PerMonitorV2";
-    }
 
     internal static void ScaleDialog(Form dialog)
     {
@@ -87,7 +79,7 @@ internal static class Program
             if (RuntimeResource != null) ExtractRuntime(args[1]);
             return 0;
         }
-        ConfigureHighDpi();
+        // Per-monitor DPI awareness is set in App.config, where Windows Forms reads it.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         using (Launcher launcher = new Launcher())

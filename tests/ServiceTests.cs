@@ -81,7 +81,7 @@ public class ServiceTests {
     public void WrongAnswersFromTheServiceOrTheIdentityCheckAreRefused() {
         var port = FreePort(); var address = "http://127.0.0.1:" + port;
         var wrong = new[] {
-            Tuple.Create(200, "{\"signedIn\": true, \"devices\": []}", (string)null, "This URL does not provide the VelvaLin Connect account service."),
+            Tuple.Create(200, "{\"signedIn\": \"true\", \"devices\": []}", (string)null, "This URL does not provide the VelvaLin Connect account service."),
             Tuple.Create(200, "{\"signedIn\": false}", (string)null, "This URL does not provide the VelvaLin Connect account service."),
             Tuple.Create(200, new string(' ', 16385), (string)null, "The device service response is too long."),
             Tuple.Create(302, "", "http://127.0.0.1:1/account/status", "Invalid device service response."),
@@ -101,7 +101,8 @@ public class ServiceTests {
                 Assert.EndsWith(answer.Item4 + Environment.NewLine, Ui.Log(launcher));
             }
             var script = Path.Combine(Ui.Field<string>(launcher, "appFolder"), "windows_hub_link.py");
-            using (var service = Service(port, 200, "{\"signedIn\": false, \"devices\": []}")) {
+            // A service that reports the user as signed in is the account service too.
+            using (var service = Service(port, 200, "{\"signedIn\": true, \"devices\": []}")) {
                 foreach (var link in links) {
                     File.WriteAllText(script, "print(" + "\"" + link + "\"" + ")");
                     OpenDeviceList(launcher, address);
