@@ -707,59 +707,59 @@ internal sealed class Launcher : Form {
         var main = new Panel { Dock = DockStyle.Fill, Padding = new Padding(26, 22, 26, 18) }; Controls.Add(main); Controls.Add(rail);
         var header = new Panel { Dock = DockStyle.Top, Height = 84, Width = 620 };
         pageTitle.Font = new Font(Font.FontFamily, 21f, FontStyle.Bold); pageTitle.ForeColor = HostStyle.Ink; pageTitle.UseMnemonic = false; pageTitle.TextAlign = ContentAlignment.MiddleLeft;
-        Put(header, pageTitle, 0, 0, 620, 44, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(header, pageTitle, 0, 0, 620, 44, Across);
         pageDescription.ForeColor = HostStyle.Muted; pageDescription.Font = new Font(Font.FontFamily, 9.5f); pageDescription.TextAlign = ContentAlignment.MiddleLeft;
-        Put(header, pageDescription, 1, 44, 618, 25, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(header, pageDescription, 1, 44, 618, 25, Across);
         pageArea.Dock = DockStyle.Fill; main.Controls.Add(pageArea); main.Controls.Add(header);
 
         var hostStack = AddPage(0);
         var local = Card(hostStack, 166, HostLanguage.T("本機主機", "Local host"), true);
         LabelAt(local, HostLanguage.T("本機主機", "Local host"), 24, 16, 340, 34, 16f, true); status.AccessibleName = HostLanguage.T("主機狀態", "Host status"); status.TextAlign = ContentAlignment.MiddleLeft; status.AutoEllipsis = true;
-        Put(local, hostDot, 25, 58, 11, 22, AnchorStyles.Top | AnchorStyles.Left); Put(local, status, 43, 52, 352, 34, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(local, hostDot, 25, 58, 11, 22, AnchorStyles.Top | AnchorStyles.Left); Put(local, status, 43, 52, 352, 34, Across);
         Command(local, start, 24, 105, 128, true); Command(local, open, 24, 105, 128, true); Command(local, stop, 163, 105, 105);
         var pairingCard = Card(hostStack, 127, HostLanguage.T("裝置配對", "Device pairing"));
         CardHeading(pairingCard, HostSymbol.Key, HostLanguage.T("裝置配對", "Device pairing"));
         pairing.BorderStyle = BorderStyle.FixedSingle; pairing.BackColor = HostStyle.Field; pairing.ForeColor = HostStyle.Ink; pairing.Font = new Font("Consolas", 12f);
         // The code is masked by default. Every new code is masked again by the TextChanged handler
         // below.
-        pairing.UseSystemPasswordChar = true; Put(pairingCard, pairing, 22, 75, 378, 28, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        pairing.UseSystemPasswordChar = true; Put(pairingCard, pairing, 22, 75, 378, 28, Across);
         pairingHint.Text = HostLanguage.T("啟動主機後即可取得配對代碼", "Start the host to get a pairing code"); pairingHint.BackColor = Color.White; pairingHint.ForeColor = HostStyle.Muted; pairingHint.TextAlign = ContentAlignment.MiddleLeft;
-        Put(pairingCard, pairingHint, 22, 69, 377, 35, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(pairingCard, pairingHint, 22, 69, 377, 35, Across);
         Configure(revealCode, HostLanguage.T("顯示", "Show"), delegate { pairing.UseSystemPasswordChar = !pairing.UseSystemPasswordChar; revealCode.Text = pairing.UseSystemPasswordChar ? HostLanguage.T("顯示", "Show") : HostLanguage.T("隱藏", "Hide"); });
-        Command(pairingCard, revealCode, 412, 67, 70, false, AnchorStyles.Top | AnchorStyles.Right);
-        Command(pairingCard, copyCode, 490, 67, 108, false, AnchorStyles.Top | AnchorStyles.Right);
+        Command(pairingCard, revealCode, 412, 67, 70, false, RightTop);
+        Command(pairingCard, copyCode, 490, 67, 108, false, RightTop);
         pairing.TextChanged += delegate { pairing.UseSystemPasswordChar = true; revealCode.Text = HostLanguage.T("顯示", "Show"); UpdatePairingView(); };
         var devices = Card(hostStack, 101, HostLanguage.T("同帳號裝置", "Account devices"));
         CardHeading(devices, HostSymbol.Devices, HostLanguage.T("同帳號裝置", "Account devices"));
         modeDescription.Font = new Font(Font.FontFamily, 9.5f); modeDescription.ForeColor = HostStyle.Muted; modeDescription.TextAlign = ContentAlignment.MiddleLeft; modeDescription.AutoEllipsis = true;
-        Put(devices, modeDescription, 23, 55, 361, 31, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right); Command(devices, googleLogin, 413, 31, 185, false, AnchorStyles.Top | AnchorStyles.Right);
+        Put(devices, modeDescription, 23, 55, 361, 31, Across); Command(devices, googleLogin, 413, 31, 185, false, RightTop);
 
         var accountStack = AddPage(1);
         var googleCard = Card(accountStack, 149, HostLanguage.T("Google 帳號", "Google account"));
         CardHeading(googleCard, HostSymbol.Account, HostLanguage.T("Google 帳號", "Google account")); Put(googleCard, google, 22, 56, 250, 27, AnchorStyles.Top | AnchorStyles.Left);
-        config.BorderStyle = BorderStyle.FixedSingle; Put(googleCard, config, 22, 98, 376, 28, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
-        Command(googleCard, browse, 412, 90, 186, false, AnchorStyles.Top | AnchorStyles.Right);
+        config.BorderStyle = BorderStyle.FixedSingle; Put(googleCard, config, 22, 98, 376, 28, Across);
+        Command(googleCard, browse, 412, 90, 186, false, RightTop);
         var service = Card(accountStack, 282, HostLanguage.T("共用服務", "Shared service"));
         CardHeading(service, HostSymbol.Network, HostLanguage.T("共用服務", "Shared service"));
         LabelAt(service, HostLanguage.T("服務網址", "Service URL"), 22, 54, 80, 28, 9.5f, false); serverAddress.BorderStyle = BorderStyle.FixedSingle;
-        Put(service, serverAddress, 103, 58, 495, 28, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(service, serverAddress, 103, 58, 495, 28, Across);
         Command(service, visitServer, 22, 111, 134); Command(service, forgetServer, 165, 111, 103);
         LabelAt(service, HostLanguage.T("固定裝置 ID", "Device ID"), 22, 161, 106, 32, 10f, true); fixedDeviceId.AccessibleName = HostLanguage.T("這台 Windows 電腦的固定裝置 ID", "Fixed ID for this Windows computer"); fixedDeviceId.ReadOnly = true; fixedDeviceId.BackColor = HostStyle.Field; fixedDeviceId.Font = new Font("Consolas", 13f);
-        Put(service, fixedDeviceId, 133, 161, 308, 31, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(service, fixedDeviceId, 133, 161, 308, 31, Across);
         Configure(copyFixedDeviceId, HostLanguage.T("複製裝置 ID", "Copy ID"), delegate { if (fixedNumber == null) LoadFixedNumber(); else { try { Clipboard.SetText(fixedNumber); Append(HostLanguage.T("固定裝置 ID 已複製。", "Device ID copied.")); } catch (ExternalException) { fixedDeviceId.Focus(); fixedDeviceId.SelectAll(); Append(HostLanguage.T("剪貼簿使用中，請稍後再複製。", "Clipboard busy. Try copying again.")); } } });
-        Command(service, copyFixedDeviceId, 456, 156, 142, false, AnchorStyles.Top | AnchorStyles.Right);
-        var pairingHelp = LabelAt(service, HostLanguage.T("Android 登入相同 Google 帳號，可輕點電腦或輸入這個 ID。若選用自架共用服務，請開啟該服務並選「使用這台 Windows 電腦」。", "On another device, sign in to the same Google account and select this computer or enter its ID. On a self-hosted service, choose “Use this Windows computer”."), 22, 204, 576, 61, 9.5f, false); pairingHelp.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; pairingHelp.ForeColor = HostStyle.Muted;
+        Command(service, copyFixedDeviceId, 456, 156, 142, false, RightTop);
+        var pairingHelp = LabelAt(service, HostLanguage.T("Android 登入相同 Google 帳號，可輕點電腦或輸入這個 ID。若選用自架共用服務，請開啟該服務並選「使用這台 Windows 電腦」。", "On another device, sign in to the same Google account and select this computer or enter its ID. On a self-hosted service, choose “Use this Windows computer”."), 22, 204, 576, 61, 9.5f, false); pairingHelp.Anchor = Across; pairingHelp.ForeColor = HostStyle.Muted;
         var settings = Card(accountStack, 124, HostLanguage.T("連線設定", "Connection settings"));
         CardHeading(settings, HostSymbol.Tune, HostLanguage.T("連線設定", "Connection settings"));
         Command(settings, lanSettings, 22, 67, 103); Command(settings, relaySettings, 134, 67, 155); Command(settings, prepare, 298, 67, 138);
-        lanCard = Card(accountStack, 124, HostLanguage.T("區網連線網址", "LAN connection URL")); CardHeading(lanCard, HostSymbol.Network, HostLanguage.T("區網連線網址", "LAN connection URL")); Put(lanCard, lanAddress, 22, 75, 440, 28, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right); Command(lanCard, copyLan, 477, 67, 121, false, AnchorStyles.Top | AnchorStyles.Right);
+        lanCard = Card(accountStack, 124, HostLanguage.T("區網連線網址", "LAN connection URL")); CardHeading(lanCard, HostSymbol.Network, HostLanguage.T("區網連線網址", "LAN connection URL")); Put(lanCard, lanAddress, 22, 75, 440, 28, Across); Command(lanCard, copyLan, 477, 67, 121, false, RightTop);
         BuildUpdateCard(accountStack);
 
         var toolStack = AddPage(2);
         var transfer = Card(toolStack, 206, HostLanguage.T("檔案傳輸", "File transfer"));
         CardHeading(transfer, HostSymbol.Folder, HostLanguage.T("檔案傳輸", "File transfer"));
         chosenFile.AutoEllipsis = true; chosenFile.TextAlign = ContentAlignment.MiddleLeft; chosenFile.ForeColor = HostStyle.Muted;
-        Put(transfer, chosenFile, 22, 58, 576, 26, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(transfer, chosenFile, 22, 58, 576, 26, Across);
         Command(transfer, offerFile, 22, 92, 182); Command(transfer, clearFile, 213, 92, 104); Put(transfer, allowUpload, 22, 150, 300, 29, AnchorStyles.Top | AnchorStyles.Left);
         var tools = Card(toolStack, 124, HostLanguage.T("主機工具", "Host tools"));
         CardHeading(tools, HostSymbol.Tune, HostLanguage.T("主機工具", "Host tools"));
@@ -771,7 +771,7 @@ internal sealed class Launcher : Form {
         output.Multiline = true; output.ReadOnly = true; output.ScrollBars = ScrollBars.Vertical; output.BorderStyle = BorderStyle.FixedSingle;
         output.BackColor = HostStyle.Field; output.Font = new Font("Microsoft JhengHei UI", 9f);
         output.AccessibleName = HostLanguage.T("主機活動記錄", "Host activity log");
-        Put(log, output, 22, 65, 576, 240, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(log, output, 22, 65, 576, 240, Across);
 
         var preferencesStack = AddPage(4);
         var display = Card(preferencesStack, 229, HostLanguage.T("顯示設定", "Display settings"));
@@ -781,9 +781,9 @@ internal sealed class Launcher : Form {
         foreach (var code in HostLanguage.Codes) languageOptions.Add(new HostLanguage.Choice(code));
         languageSearch.AccessibleName = HostLanguage.T("搜尋語言", "Search languages"); languageSearch.HandleCreated += delegate { UpdateSearchHint(); }; languageSearch.TextChanged += delegate { RefreshLanguages(); };
         Put(display, languageSearch, 166, 65, 182, 32, AnchorStyles.Top | AnchorStyles.Left); languageChoice.MaxDropDownItems = 16;
-        Put(display, languageChoice, 360, 62, 236, 30, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(display, languageChoice, 360, 62, 236, 30, Across);
         motionChoice.Text = HostLanguage.T("減少動畫效果", "Reduce motion"); textChoice.Text = HostLanguage.T("放大介面文字", "Use larger text");
-        Put(display, motionChoice, 22, 116, 420, 32, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right); Put(display, textChoice, 22, 165, 420, 32, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(display, motionChoice, 22, 116, 420, 32, Across); Put(display, textChoice, 22, 165, 420, 32, Across);
         languageChoice.SelectionChangeCommitted += delegate {
             var selected = languageChoice.SelectedItem as HostLanguage.Choice;
             if (selected != null) SetDisplaySetting("desktop-language.txt", selected.Code);
@@ -852,7 +852,7 @@ internal sealed class Launcher : Form {
     /// Its right margin is measured against the 620-pixel design width; for example x 22 and width
     /// 576 leave a margin of 22.
     /// </summary>
-    private static void Put(Control parent, Control child, int x, int y, int w, int h, AnchorStyles anchor = AnchorStyles.Top | AnchorStyles.Left) { child.AutoSize = false; child.SetBounds(x, y, w, h); var card = parent as HostCard; child.Anchor = card != null && anchor == (AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right) ? (AnchorStyles.Top | AnchorStyles.Left) : anchor; parent.Controls.Add(child); if (card != null && anchor == (AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right)) card.Stretch(child, x, 620 - x - w); }
+    private static void Put(Control parent, Control child, int x, int y, int w, int h, AnchorStyles anchor = AnchorStyles.Top | AnchorStyles.Left) { child.AutoSize = false; child.SetBounds(x, y, w, h); var card = parent as HostCard; child.Anchor = card != null && anchor == Across ? (AnchorStyles.Top | AnchorStyles.Left) : anchor; parent.Controls.Add(child); if (card != null && anchor == Across) card.Stretch(child, x, 620 - x - w); }
     private Label LabelAt(Control parent, string text, int x, int y, int w, int h, float size, bool bold) {
         var label = new Label { Text = text, Font = new Font(Font.FontFamily, size, bold ? FontStyle.Bold : FontStyle.Regular), TextAlign = ContentAlignment.MiddleLeft, ForeColor = HostStyle.Ink, AutoEllipsis = true };
         Put(parent, label, x, y, w, h, AnchorStyles.Top | AnchorStyles.Left); return label;
@@ -968,7 +968,7 @@ internal sealed class Launcher : Form {
     private void BuildUpdateCard(TableLayoutPanel stack) {
         var card = Card(stack, 151, HostLanguage.T("軟體更新", "Software updates")); CardHeading(card, HostSymbol.Devices, HostLanguage.T("軟體更新", "Software updates"));
         updateMessage.Text = HostLanguage.T("目前版本 ", "Current version ") + typeof(Launcher).Assembly.GetName().Version.ToString(3); if (WindowsUpdates.PackageManaged) updateMessage.Text += " · Microsoft Store"; updateMessage.ForeColor = HostStyle.Muted; updateMessage.AutoEllipsis = true; updateMessage.TextAlign = ContentAlignment.MiddleLeft;
-        Put(card, updateMessage, 22, 51, 576, 31, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+        Put(card, updateMessage, 22, 51, 576, 31, Across);
         if (WindowsUpdates.PackageManaged) return;
         Configure(checkUpdate, HostLanguage.T("檢查更新", "Check updates"), delegate { CheckUpdates(); });
         Configure(changeFeed, HostLanguage.T("設定更新來源", "Update source"), delegate { EditFeed(); });
