@@ -46,7 +46,7 @@ internal static class WindowsUpdates {
     /// <summary>
     /// A missing resource yields an empty string, which callers read as "not configured".
     /// </summary>
-    internal static string Resource(string name) { using(Stream s=typeof(WindowsUpdates).Assembly.GetManifestResourceStream(name)) { if(s==null) return ""; StreamReader r=new StreamReader(s); try { return r.ReadToEnd().Trim(); } finally { if(r != null) ((IDisposable)r).Dispose(); } } }
+    internal static string Resource(string name) { using(Stream s=typeof(WindowsUpdates).Assembly.GetManifestResourceStream(name)) { if(s==null) return ""; using(StreamReader r=new StreamReader(s)) return r.ReadToEnd().Trim(); } }
     /// <summary>
     /// The result is 64 lowercase hex characters with no dashes, the form IsDigest accepts and
     /// stage folders are named with.
@@ -194,11 +194,9 @@ internal sealed class UpdateCatalog {
         byte[] signature=Convert.FromBase64String(signatureBase64);
         // An ephemeral key keeps the imported public key out of any persisted key container.
         CspParameters keyInfo = new CspParameters(24/*PROV_RSA_AES*/) { Flags = CspProviderFlags.CreateEphemeralKey };
-        RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(keyInfo);
         // The signature covers the raw bytes and is checked before any JSON parsing. Keys carrying
         // a private part or shorter than 2048 bits are refused.
-        try { rsa.FromXmlString(publicKeyXml); if(!rsa.PublicOnly || rsa.KeySize<2048 || !rsa.VerifyData(rawJson,CryptoConfig.MapNameToOID("SHA256"),signature)) throw new InvalidDataException("無法驗證 VelvaLin Connect 更新簽章。"); }
-        finally { if(rsa!=null) ((IDisposable)rsa).Dispose(); }
+        using(RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(keyInfo)) { rsa.FromXmlString(publicKeyXml); if(!rsa.PublicOnly || rsa.KeySize<2048 || !rsa.VerifyData(rawJson,CryptoConfig.MapNameToOID("SHA256"),signature)) throw new InvalidDataException("無法驗證 VelvaLin Connect 更新簽章。"); }
         JavaScriptSerializer serializer=new JavaScriptSerializer { MaxJsonLength=MaxCatalogBytes, RecursionLimit=5 };
         // Invalid UTF-8 throws here instead of being replaced.
         Dictionary<string,object> data=serializer.Deserialize<Dictionary<string,object>>(new UTF8Encoding(false,true).GetString(rawJson));
