@@ -64,11 +64,11 @@ internal sealed class Launcher : Form {
     private bool startAfterInstall;
     private string lastFailure;
     private HostOpeningCover openingCover;
-    private readonly Func<String>[] pageTitles = new Func<String>[] {
-        new Func<String>(() => HostLanguage.T("主機總覽", "Host overview")),
-        new Func<String>(() => HostLanguage.T("帳號與網路", "Account & network")),
-        new Func<String>(() => HostLanguage.T("檔案與工具", "Files & tools")),
-        new Func<String>(() => HostLanguage.T("活動記錄", "Activity"))
+    private readonly Func<string>[] pageTitles = {
+        () => HostLanguage.T("主機總覽", "Host overview"),
+        () => HostLanguage.T("帳號與網路", "Account & network"),
+        () => HostLanguage.T("檔案與工具", "Files & tools"),
+        () => HostLanguage.T("活動記錄", "Activity")
     };
     private readonly Panel[] settingsPages = new Panel[5];
     private readonly HostNav[] pageButtons = new HostNav[5];
@@ -302,7 +302,7 @@ internal sealed class Launcher : Form {
         // Edge is looked for in the 32-bit, 64-bit and per-user install roots. "--app" opens a
         // window without browser chrome. Without it the URL goes to the default browser via the
         // shell.
-        string edge = Enumerable.Select(roots, (root) => Path.Combine(root, "Microsoft", "Edge", "Application", "msedge.exe")).FirstOrDefault(File.Exists);
+        string edge = roots.Select(root => Path.Combine(root, "Microsoft", "Edge", "Application", "msedge.exe")).FirstOrDefault(File.Exists);
         // The window is minimised only after the launch succeeded.
         try { if (edge != null) Process.Start(new ProcessStartInfo(edge, "--app=" + Quote(url)) { UseShellExecute = false }); else Process.Start(ShellOpen(url)); WindowState = FormWindowState.Minimized; if (openingCover != null) openingCover.CloseCover(); }
         catch (Exception error) { lastFailure = HostLanguage.T("無法開啟裝置視窗。", "Unable to open the device window."); Append(lastFailure + " " + error.Message); UpdateButtons(); }
@@ -327,7 +327,7 @@ internal sealed class Launcher : Form {
         lanCard.Visible = lan != null; lanAddress.Text = running && hostReady && lan != null ? lan.ViewerUrl : ""; copyLan.Enabled = lanAddress.Text.Length != 0;
         // Status precedence: connecting, installing, running or starting, then the last failure,
         // then LAN mode, then stopped or needs-install.
-        status.Text = connectingServer ? HostLanguage.T("正在連接裝置服務…", "Connecting to device service…") : working ? HostLanguage.T("正在準備主機元件…", "Preparing host components…") : running ? hostReady ? lan == null ? HostLanguage.T("主機已啟動 · 僅此電腦", "Host running · This computer only") : HostLanguage.T("主機已啟動 · 區網 HTTPS", "Host running · LAN HTTPS") : HostLanguage.T("正在啟動主機…", "Starting host…") : lastFailure ?? (lan != null ? HostLanguage.T("區網模式已選取 · 主機已停止", "LAN mode selected · Host stopped") : !(!RuntimeReady && Program.RuntimeResource == null) ? HostLanguage.T("主機已停止", "Host stopped") : HostLanguage.T("首次啟動需要安裝主機元件", "Install host components before starting"));
+        status.Text = connectingServer ? HostLanguage.T("正在連接裝置服務…", "Connecting to device service…") : working ? HostLanguage.T("正在準備主機元件…", "Preparing host components…") : running ? hostReady ? lan == null ? HostLanguage.T("主機已啟動 · 僅此電腦", "Host running · This computer only") : HostLanguage.T("主機已啟動 · 區網 HTTPS", "Host running · LAN HTTPS") : HostLanguage.T("正在啟動主機…", "Starting host…") : lastFailure ?? (lan != null ? HostLanguage.T("區網模式已選取 · 主機已停止", "LAN mode selected · Host stopped") : RuntimeReady || Program.RuntimeResource != null ? HostLanguage.T("主機已停止", "Host stopped") : HostLanguage.T("首次啟動需要安裝主機元件", "Install host components before starting"));
         UpdateSettingsView(running, working);
     }
     private void ApplyLan(LocalNetworkOptions updated) {
@@ -462,7 +462,7 @@ internal sealed class Launcher : Form {
             editor.AcceptButton = save; editor.CancelButton = cancel; save.Enabled = false;
             editor.Shown += async delegate {
                 // Saved ids that are no longer installed are dropped from the selection.
-                try { var entries = await Task.Run<QuickLaunchEntry[]>(() => ReadQuickLaunchEntries()); if (editor.IsDisposed || !editor.IsHandleCreated) return; catalog = entries.OrderBy(item => item.name, StringComparer.CurrentCultureIgnoreCase).ToArray(); selected.IntersectWith(catalog.Select(item => item.id)); refresh(); save.Enabled = search.Enabled = true; }
+                try { var entries = await Task.Run(() => ReadQuickLaunchEntries()); if (editor.IsDisposed || !editor.IsHandleCreated) return; catalog = entries.OrderBy(item => item.name, StringComparer.CurrentCultureIgnoreCase).ToArray(); selected.IntersectWith(catalog.Select(item => item.id)); refresh(); save.Enabled = search.Enabled = true; }
                 catch (Exception error) { if (!editor.IsDisposed && editor.IsHandleCreated) status.Text = HostLanguage.T("讀取失敗。 ", "Unable to read the list. ") + error.Message; }
             };
             Program.ScaleDialog(editor);
