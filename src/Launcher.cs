@@ -278,10 +278,10 @@ internal sealed class Launcher : Form {
         // extracted here without blocking the window. An external runtime is never installed from
         // this path.
         if (!RuntimeReady && Program.RuntimeResource != null) InstallDependencies();
-        if (!RuntimeReady) return null; var socket = Path.Combine(settingsFolder, "owner.db");
+        if (!RuntimeReady) return null; var ownerStore = Path.Combine(settingsFolder, "owner.db");
         // The working directory is the extracted app folder (see Command). Putting the current
         // directory on sys.path lets the script's sibling modules import.
-        var runner = @"-B -c ""import os,sys,runpy; sys.path.insert(0,os.getcwd()); runpy.run_path('windows_hub_link.py',run_name='__main__')"" " + Quote(parameter) + " " + Quote(socket);
+        var runner = @"-B -c ""import os,sys,runpy; sys.path.insert(0,os.getcwd()); runpy.run_path('windows_hub_link.py',run_name='__main__')"" " + Quote(parameter) + " " + Quote(ownerStore);
         // Both output streams are read asynchronously before waiting, so a child that fills a pipe
         // cannot block. After 25 seconds the process is killed. The Kill race with a normal exit
         // is ignored.
@@ -799,11 +799,11 @@ internal sealed class Launcher : Form {
     private void FollowHeadingDpi() {
         // Fonts are captured once, at construction, for controls whose Font was set explicitly and
         // for text-bearing controls. Later scaling is always computed from these originals.
-        var authored = new Dictionary<Control, Font>(); var scaled = new Dictionary<Control, Font>(); var queue = new Stack<Control>();
-        queue.Push(this);
-        while (queue.Count > 0) foreach (Control child in queue.Pop().Controls) {
+        var authored = new Dictionary<Control, Font>(); var scaled = new Dictionary<Control, Font>(); var pending = new Stack<Control>();
+        pending.Push(this);
+        while (pending.Count > 0) foreach (Control child in pending.Pop().Controls) {
             if (TypeDescriptor.GetProperties(child)["Font"].ShouldSerializeValue(child) || child is Label || child is ButtonBase || child is TextBoxBase || child is ComboBox) authored.Add(child, child.Font);
-            queue.Push(child);
+            pending.Push(child);
         }
         var baseline = Font.SizeInPoints;
         refreshFonts = delegate {
@@ -917,13 +917,13 @@ internal sealed class Launcher : Form {
         ApplyDisplaySettings();
     }
     private void RememberCaptionKeys() {
-        var queue = new Stack<Control>(); queue.Push(this);
-        while (queue.Count > 0) {
+        var pending = new Stack<Control>(); pending.Push(this);
+        while (pending.Count > 0) {
             // Captions are recorded as they were built. The locale is set to English during
             // construction, so these are the English keys that FromEnglish translates. Labels
             // whose text is rewritten at run time are excluded.
-            var item = queue.Pop(); if ((item is Label || item is ButtonBase || item == this) && item != updateMessage && item != chosenFile && item != status) captionKeys.Add(item, item.Text); if (!String.IsNullOrEmpty(item.AccessibleName)) accessibleKeys.Add(item, item.AccessibleName);
-            foreach (Control child in item.Controls) queue.Push(child);
+            var item = pending.Pop(); if ((item is Label || item is ButtonBase || item == this) && item != updateMessage && item != chosenFile && item != status) captionKeys.Add(item, item.Text); if (!String.IsNullOrEmpty(item.AccessibleName)) accessibleKeys.Add(item, item.AccessibleName);
+            foreach (Control child in item.Controls) pending.Push(child);
         }
     }
     private void ApplyDisplaySettings() {
